@@ -13,19 +13,20 @@ namespace LeaderElectionLibrary
         }
         public void Process(WatchedEvent @event)
         {
+            Org.Apache.Zookeeper.Data.Stat leaderStat;
             try
             {
                 // ZooKeeper watches fire once, so the watch is set again on every event before
                 // handling it.
-                zk.Exists(Config.Zookeeper_LeaderPath, ElectionClient.leaderWatcher);
+                leaderStat = zk.Exists(Config.Zookeeper_LeaderPath, ElectionClient.leaderWatcher);
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
                 return;
             }
-            //当leader节点被创建时，检查下leader是不是自己，如果是，就注册为leader
-            if (@event.Type == EventType.NodeCreated)
+            //当leader节点存在时（它可能在重设监视之前就已被创建，不会再有NodeCreated事件），检查下leader是不是自己，如果是，就注册为leader
+            if (leaderStat != null)
             {
                 var stat = new Org.Apache.Zookeeper.Data.Stat();
                 byte[] data = null;

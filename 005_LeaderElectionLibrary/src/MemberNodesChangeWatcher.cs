@@ -30,7 +30,7 @@ namespace LeaderElectionLibrary
             // member, e.g. member0000000003 before member0000000010.
             string min = string.Format("{0}/{1}", Config.Zookeeper_MembersPath, list.Min());
             // Leadership is only claimed here; the role changes when LeaderWatcher sees the leader
-            // node created.
+            // node holding this server's identity.
             if (min == ElectionClient.myPath) ElectionClient.AddSelfAsLeaderNode();
             else
             {
