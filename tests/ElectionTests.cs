@@ -16,7 +16,7 @@ namespace LeaderElectionLibrary.Tests
         private const string MembersPath = "/root/election/demoapp/members";
         private readonly List<Role> roles = new List<Role>();
 
-        public void Notify(Role newRole)
+        void IElectionChangedNotify.Notify(Role newRole)
         {
             lock (roles) roles.Add(newRole);
         }
