@@ -59,8 +59,8 @@ namespace ZooKeeperNet
         internal const string Lib = "libzookeeper_mt.so.2";
         private const int ZNONODE = -101;
 
-        // The C client's session states.
-        public enum States { CONNECTING = 1, ASSOCIATING = 2, CONNECTED = 3, CONNECTEDREADONLY = 5, CLOSED = -112, AUTH_FAILED = -113, NOT_CONNECTED = 999 }
+        // The C client's session states; it reports 0 between a failed connection and the next try.
+        public enum States { DISCONNECTED = 0, CONNECTING = 1, ASSOCIATING = 2, CONNECTED = 3, CONNECTEDREADONLY = 5, CLOSED = -112, AUTH_FAILED = -113, NOT_CONNECTED = 999 }
 
         private delegate void WatcherFn(IntPtr zh, int type, int state, IntPtr path, IntPtr context);
         // Held in static fields, so the function pointer the C client keeps is never collected.
