@@ -135,8 +135,9 @@ namespace ZooKeeperNet
             if (watcher == null) return IntPtr.Zero;
             lock (watchers)
             {
-                if (!watchers.Contains(watcher)) watchers.Add(watcher);
-                return (IntPtr)(watchers.IndexOf(watcher) + 1);
+                int place = watchers.IndexOf(watcher);
+                if (place < 0) { watchers.Add(watcher); place = watchers.Count - 1; }
+                return (IntPtr)(place + 1);
             }
         }
 
