@@ -82,6 +82,18 @@ namespace LeaderElectionLibrary.Tests
         }
 
         [Fact]
+        public void TheLeaderStaysLeaderWhenTheMemberListCannotBeRead()
+        {
+            ElectionClient.CurrentRole = Role.Leader;
+            ElectionClient.RegisterNotify(this);
+            // Nothing listens on port 1, so reading the members fails with a connection loss.
+            using (var unreachable = new ZooKeeper("127.0.0.1:1", TimeSpan.FromSeconds(3), null))
+                new MemberNodesChangeWatcher(unreachable).Process(null);
+            Assert.Equal(Role.Leader, ElectionClient.CurrentRole);
+            Assert.Empty(roles);
+        }
+
+        [Fact]
         public void NextMemberIsToldLeaderWhenTheLeaderLeaves()
         {
             RunZookeeperInit();

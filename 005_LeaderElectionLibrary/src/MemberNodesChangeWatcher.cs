@@ -23,7 +23,7 @@ namespace LeaderElectionLibrary
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
-                list = new List<string>();
+                return;
             }
 
             // Sequential suffixes are zero-padded, so the string minimum is the earliest created
