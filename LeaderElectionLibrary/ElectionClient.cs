@@ -80,7 +80,7 @@ namespace LeaderElectionLibrary
         /// <summary>
         /// Listeners are told only when the role actually changes, so repeated calls are silent.
         /// </summary>
-        public static void RegisterSelfAsFowller()
+        public static void RegisterSelfAsFollower()
         {
             bool isChanged = false;
             if (CurrentRole != Role.Follower) isChanged = true;

@@ -34,7 +34,7 @@ namespace LeaderElectionLibrary
             if (min == ElectionClient.myPath) ElectionClient.AddSelfAsLeaderNode();
             else
             {
-                ElectionClient.RegisterSelfAsFowller();
+                ElectionClient.RegisterSelfAsFollower();
             }
         }
     }
