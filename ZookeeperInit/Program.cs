@@ -8,8 +8,8 @@ namespace ZookeeperInit
         private static void Main(string[] args)
         {
 
-            const string dataPath = "127.0.0.1:2181";
-            var zookeeper = new ZooKeeper(dataPath, new TimeSpan(1, 0, 0), null);
+            const string connectString = "127.0.0.1:2181";
+            var zookeeper = new ZooKeeper(connectString, new TimeSpan(1, 0, 0), null);
             System.Threading.Thread.Sleep(1000);
             if (zookeeper.Exists(@"/root", false) == null)
                 zookeeper.Create(@"/root",null, Ids.OPEN_ACL_UNSAFE, CreateMode.Persistent);
